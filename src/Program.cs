@@ -28,7 +28,7 @@ namespace FensaZa.DriverInstall
         /// </summary>
         const int ERROR_SUCCESS = 0;
         const int ERROR_ACCESS_DENIED = 5;
-        const int ERROR_ALREADY_EXIST = 183;
+        const int ERROR_ALREADY_EXISTS = 183;
 
         [DllImport("DIFxAPI.dll", CharSet = CharSet.Auto, SetLastError = true)]
         static extern int DriverPackagePreinstall([MarshalAs(UnmanagedType.LPTStr)] string DriverPackageInfPath, int Flags);
@@ -76,7 +76,7 @@ namespace FensaZa.DriverInstall
                             System.Console.WriteLine("Device driver installation succeeded");
                             result = Result.Success;
                             break;
-                        case ERROR_ALREADY_EXIST:
+                        case ERROR_ALREADY_EXISTS:
                             System.Console.WriteLine("Device driver already installed");
                             result = Result.Success;
                             break;
