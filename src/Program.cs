@@ -13,7 +13,7 @@ namespace FensaZa.DriverInstall
 {
     public class Program
     {
-        #region DIFLIB
+        #region DIFxAPI
 
         const int DRIVER_PACKAGE_REPAIR = 0x00000001;
         const int DRIVER_PACKAGE_SILENT = 0x00000002;
